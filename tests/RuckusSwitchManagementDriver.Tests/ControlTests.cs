@@ -49,12 +49,13 @@ public class ControlTests
         await context.ExecuteCommand(new TestCommand());
 
         // Stands in for 300 idle seconds; the context's own timer closes the session.
-        var fields = typeof(SshContext);
-        fields.GetField("_lastCommandTime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(context, DateTime.Now.AddSeconds(-301));
-        var stream = fields.GetField("_stream", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var type = typeof(SshContext);
+        type.GetField("_lastCommandTime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(context, DateTime.Now.AddSeconds(-301));
+        // The client is dropped last, once the close is complete.
+        var client = type.GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var until = DateTime.Now.AddSeconds(15);
-        while (stream.GetValue(context) is not null && DateTime.Now < until) await Task.Delay(100);
-        Assert.Null(stream.GetValue(context));
+        while (client.GetValue(context) is not null && DateTime.Now < until) await Task.Delay(100);
+        Assert.Null(client.GetValue(context));
 
         await context.ExecuteCommand(new TestCommand());
         Assert.Equal(2, context.StreamsCreated);
