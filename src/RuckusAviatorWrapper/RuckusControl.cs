@@ -43,8 +43,8 @@ namespace RuckusAviatorWrapper
         private readonly int _port;
         private readonly string _username;
         /// <summary>
-        /// Cancelled by nothing in this class, so a polling run stops only once one pass succeeds;
-        /// it is disposed only on explicit Dispose.
+        /// Cancelled and disposed only on explicit Dispose, so until then a polling run stops only
+        /// once one pass succeeds.
         /// </summary>
         private CancellationTokenSource _cts = new();
         private SshContext _sshContext;
@@ -301,7 +301,12 @@ namespace RuckusAviatorWrapper
         private void Dispose(bool disposing)
         {
             ReleaseUnmanagedResources();
-            if (disposing) _cts.Dispose();
+            if (disposing)
+            {
+                // Stops a polling loop that is still retrying.
+                _cts.Cancel();
+                _cts.Dispose();
+            }
         }
 
         /// <summary>

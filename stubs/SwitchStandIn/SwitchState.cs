@@ -200,17 +200,17 @@ public class SwitchState
         var poePorts = _ports.Where(p => p.HasPoe).ToList();
         var free = PoeBudget - poePorts.Count(p => p.Powering) * Allocated;
         var text = new StringBuilder($"Power Capacity:     Total is {PoeBudget} mWatts. Current Free is {free} mWatts.\r\n\r\n");
-        text.Append(" Port    Admin Oper    ---Power(mWatts)---  PD Type  PD Class Pri Fault\r\n");
-        text.Append("         State State   Consumed  Allocated                        Error\r\n");
-        text.Append("--------------------------------------------------------------------------\r\n");
+        text.Append(" Port    Admin Oper    ---Power(mWatts)---  PD Type  PD Class Power      Pri Fault\r\n");
+        text.Append("         State State   Consumed  Allocated                   Range          Error\r\n");
+        text.Append("-------------------------------------------------------------------------------------\r\n");
         foreach (var port in poePorts)
         {
             var oper = port.Powering ? "On" : port.PoeOn && port.Device == 2 ? "Non-PD" : "Off";
             // A powered device draws a few thousand mW of its own.
             var consumed = port.Powering ? 3000 + 250 * port.Number : 0;
             var allocated = port.Powering ? Allocated : 0;
-            var type = port.Powering ? "802.3at  4       " : "n/a      n/a     ";
-            text.Append($" {port,-7} {(port.PoeOn ? "On" : "Off"),-5} {oper,-7} {consumed,-9} {allocated,-10} {type} 3   n/a\r\n");
+            var type = port.Powering ? "802.3at  4        0.44-30.00W" : "n/a      n/a      n/a        ";
+            text.Append($" {port,-7} {(port.PoeOn ? "On" : "Off"),-5} {oper,-7} {consumed,-9} {allocated,-10} {type} 3   {(port.Powering ? "PowerGood" : "n/a")}\r\n");
         }
 
         return text.ToString();
@@ -221,11 +221,11 @@ public class SwitchState
         var text = new StringBuilder($"Total PORT-VLAN entries: {_vlans.Count}\r\nMaximum PORT-VLAN entries: 4095\r\n\r\n");
         foreach (var (id, vlan) in _vlans)
         {
-            text.Append($"PORT-VLAN {id}, Name {vlan.Name}, Priority level0, Spanning tree Off\r\n");
+            text.Append($" PORT-VLAN {id}, Name {vlan.Name}, Priority level0, Spanning tree Off\r\n");
             foreach (var (kind, members) in new[] { ("Untagged", vlan.Untagged), ("Tagged", vlan.Tagged) })
             foreach (var module in members.OrderBy(p => p.Module).ThenBy(p => p.Number).GroupBy(p => p.Module))
             foreach (var chunk in module.Chunk(12))
-                text.Append($"  {kind} Ports: (U1/M{module.Key}){string.Concat(chunk.Select(p => $"  {p.Number}"))} \r\n");
+                text.Append($"  {kind} Ports: (U1/M{module.Key}){string.Concat(chunk.Select(p => $"  {p.Number}"))}\r\n");
             text.Append("\r\n");
         }
 

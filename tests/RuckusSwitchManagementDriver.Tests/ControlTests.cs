@@ -42,6 +42,14 @@ public class ControlTests
     }
 
     [Fact]
+    public async Task Session_AReadThatTimesOutTakesNothingOfTheNextReply()
+    {
+        using var sw = await StandInSwitch.StartAsync();
+
+        Assert.StartsWith("enable\r\nSwitch#", await sw.Control.ExecuteCommand(new TimeoutThenEnable()));
+    }
+
+    [Fact]
     public async Task Session_ClosesAfterIdleTime_AndOpensANewOne()
     {
         using var sw = await StandInSwitch.StartAsync();
@@ -229,6 +237,25 @@ public class ControlTests
     }
 
     [Fact]
+    public async Task RunPolling_StopsRetryingOnceDisposed()
+    {
+        using var sw = await StandInSwitch.StartAsync();
+        var control = new Wrapper.RuckusControl("127.0.0.1", sw.Server.Port, StandInSwitch.Username, "wrong");
+        var attempts = 0;
+        control.BroadcastMessage += (_, _) => Interlocked.Increment(ref attempts);
+
+        control.RunPolling();
+        await Task.Delay(1500);
+        control.Dispose();
+        await Task.Delay(200);
+        var seen = attempts;
+        await Task.Delay(2500);
+
+        Assert.True(seen > 0);
+        Assert.Equal(seen, attempts);
+    }
+
+    [Fact]
     public async Task AviatorWrapper_ConfiguresAnUntaggedPort()
     {
         using var sw = await StandInSwitch.StartAsync();
@@ -243,5 +270,21 @@ public class ControlTests
         var membership = Assert.Single(ports, p => p.PortId == port);
         Assert.Equal(40u, membership.VlanNumber);
         Assert.False(membership.Tagged);
+    }
+
+    /// <summary>
+    /// Waits for a prompt that never comes, then returns what the switch answers to "enable".
+    /// </summary>
+    private class TimeoutThenEnable : ICommand<string>
+    {
+        public async Task<string> ExecuteAsync(CommandContext context)
+        {
+            await Assert.ThrowsAsync<TimeoutException>(() => context.ReadUntilSequence("Switch#", TimeSpan.FromMilliseconds(300)));
+            context.WriteLine("enable");
+            var reply = await context.ReadUntilSequence("Switch#", TimeSpan.FromSeconds(5));
+            context.WriteLine("exit");
+            await context.ReadUntilSequence("Switch>", TimeSpan.FromSeconds(5));
+            return reply;
+        }
     }
 }

@@ -90,8 +90,8 @@ namespace RuckusSwitchManagementDriver.Commands
     public class PortInlinePowerInfo
     {
         /// <summary>
-        /// Parses one table row of eleven columns starting with stack/module/port; returns null for
-        /// non-matching or non-numeric rows.
+        /// Parses one table row of eleven columns starting with stack/module/port, skipping the
+        /// power-range column before priority; returns null for non-matching or non-numeric rows.
         /// </summary>
         public static PortInlinePowerInfo? FromString(string input)
         {
@@ -101,7 +101,7 @@ namespace RuckusSwitchManagementDriver.Commands
                  * 1/1/1        On           On           27515     28225     A          3         0.44-1.44W 2             PowerGood
                  */
                 Match match =
-                    Regex.Match(input, "(\\d+)/(\\d+)/(\\d+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)");
+                    Regex.Match(input, "(\\d+)/(\\d+)/(\\d+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+(\\S+)\\s+\\S+\\s+(\\S+)\\s+(\\S+)");
                 if (!match.Success)
                 {
                     return null;

@@ -57,9 +57,9 @@ Maximum PORT-VLAN entries: 4095
         public static ShowVlanResult FromTerminalOutput(string input)
         {
             var vlanResult = new ShowVlanResult();
-            // Lazy match plus lookahead stops each block just before the next "PORT-VLAN" or the
-            // end of input; Multiline makes ^ match at each line start.
-            const string vlanInfoPattern = "(^PORT-VLAN [\\d\\D]+?)(?=PORT-VLAN|\\z)";
+            // Lazy match plus lookahead stops each block just before the next, possibly indented,
+            // "PORT-VLAN" or the end of input; Multiline makes ^ match at each line start.
+            const string vlanInfoPattern = "(^ *PORT-VLAN [\\d\\D]+?)(?= *PORT-VLAN|\\z)";
             // Extract vlan specific info with lookahead
             foreach (Match vlanMatch in Regex.Matches(input, vlanInfoPattern, RegexOptions.Multiline))
             {
@@ -108,7 +108,7 @@ Maximum PORT-VLAN entries: 4095
                                     int.TryParse(portMatch.Groups[2].Value, out int portModuleNumber2))
                                 {
                                     // extract the port numbers and create the PortId object
-                                    foreach (Match portNumberMatch in Regex.Matches(line, @"\s(\d+?)\s"))
+                                    foreach (Match portNumberMatch in Regex.Matches(line, @"\s(\d+?)(?=\s|$)"))
                                     {
                                         if (int.TryParse(portNumberMatch.Groups[1].Value, out int portNumber))
                                         {

@@ -75,6 +75,13 @@ public class CommandContext
         {
             while (!timeoutTask.IsCompleted)
             {
+                // Reads only bytes already received, so no read is left waiting after a timeout.
+                if (!_stream.DataAvailable)
+                {
+                    await Task.Delay(10);
+                    continue;
+                }
+
                 var totalBytesRead = await _stream.ReadAsync(buffer.AsMemory(0, 1));
                 if (totalBytesRead != 0)
                 {
@@ -90,7 +97,7 @@ public class CommandContext
         });
 
         var task = await Task.WhenAny(readTask, timeoutTask);
-        // On timeout the read task keeps running in the background until its next byte arrives.
+        // On timeout the read task stops at its next check without reading the next command's output.
         if (task != timeoutTask) return await readTask;
 
         Log.Information("Timout task completed");

@@ -290,7 +290,12 @@ namespace RuckusSwitchManagementDriver.Wrapper
         private void Dispose(bool disposing)
         {
             ReleaseUnmanagedResources();
-            if (disposing) _cts.Dispose();
+            if (disposing)
+            {
+                // Stops a polling loop that is still retrying.
+                _cts.Cancel();
+                _cts.Dispose();
+            }
         }
 
         /// <summary>
