@@ -66,10 +66,8 @@ Maximum PORT-VLAN entries: 4095
                 // if port vlan match is successful, parse the port vlan info
                 if (vlanMatch is not null)
                 {
-                    string modifiedValue = vlanMatch.Value;
-
                     Match vlanGeneralMatch =
-                        Regex.Match(modifiedValue,
+                        Regex.Match(vlanMatch.Value,
                             "PORT-VLAN (\\d+), Name (.+?), Priority level(\\d+), Spanning tree (.+)\\s");
                     if (vlanGeneralMatch.Success && vlanGeneralMatch.Groups.Count == 5 &&
                         uint.TryParse(vlanGeneralMatch.Groups[1].Value, out uint vlanNumber) &&
@@ -104,15 +102,15 @@ Maximum PORT-VLAN entries: 4095
                                 // "(U1/M2)" gives stack 1, module 2, used for every port number on
                                 // that line.
                                 if (portMatch.Success && portMatch.Groups.Count == 3 &&
-                                    int.TryParse(portMatch.Groups[1].Value, out int portModuleNumber1) &&
-                                    int.TryParse(portMatch.Groups[2].Value, out int portModuleNumber2))
+                                    int.TryParse(portMatch.Groups[1].Value, out int stackId) &&
+                                    int.TryParse(portMatch.Groups[2].Value, out int moduleId))
                                 {
                                     // extract the port numbers and create the PortId object
                                     foreach (Match portNumberMatch in Regex.Matches(line, @"\s(\d+?)(?=\s|$)"))
                                     {
                                         if (int.TryParse(portNumberMatch.Groups[1].Value, out int portNumber))
                                         {
-                                            PortId portId = new PortId(portModuleNumber1, portModuleNumber2, portNumber);
+                                            PortId portId = new PortId(stackId, moduleId, portNumber);
                                             vlanInfo.Ports.Add(new VlanPortInfo
                                             {
                                                 PortId = portId,
