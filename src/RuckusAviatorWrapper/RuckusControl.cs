@@ -84,8 +84,7 @@ namespace RuckusAviatorWrapper
         public async Task<T> ExecuteCommand<T>(ICommand<T> command)
         {
             ThrowIfNotConnected();
-            var result = await _sshContext.ExecuteCommand(command);
-            return result;
+            return await _sshContext.ExecuteCommand(command);
         }
 
         /// <summary>
@@ -129,7 +128,7 @@ namespace RuckusAviatorWrapper
                          throw new InvalidOperationException("No result");
             // Ports is assumed non-null once the response itself is non-null; a null list throws
             // NullReferenceException, which the polling loop treats as a failed pass and retries.
-            foreach (var item in result.Ports!) PoePortChecked?.Invoke(this, new PoePortCheckedEventArgs(item));
+            foreach (var item in result.Ports) PoePortChecked?.Invoke(this, new PoePortCheckedEventArgs(item));
         }
 
         /// <summary>
@@ -140,11 +139,11 @@ namespace RuckusAviatorWrapper
             ThrowIfNotConnected();
             SendInformation("Checking VLAN ports");
             var result = await _sshContext.ExecuteCommand(new ShowVlanCommand()) ??
-                         throw new InvalidOperationException($"No result");
+                         throw new InvalidOperationException("No result");
             // Raises one event per port per VLAN, so a port in several VLANs produces several
             // events.
-            foreach (var vlan in result.Vlans!)
-            foreach (var port in vlan!.Ports!)
+            foreach (var vlan in result.Vlans)
+            foreach (var port in vlan.Ports)
                 VlanPortChecked?.Invoke(this, new VlanPortCheckedEventArgs(port));
         }
 
@@ -164,7 +163,7 @@ namespace RuckusAviatorWrapper
             // configure command returns nothing to check.
             var result = await _sshContext.ExecuteCommand(new ShowInlinePowerCommand()) ??
                          throw new InvalidOperationException("No result");
-            var port = result.Ports!.FirstOrDefault(p => p.PortId == portId) ??
+            var port = result.Ports.FirstOrDefault(p => p.PortId == portId) ??
                        throw new InvalidOperationException("Port not found");
             // Compares the administrative state, not whether power is delivered, so a port enabled
             // with no device attached still counts as changed.
@@ -219,8 +218,8 @@ namespace RuckusAviatorWrapper
                          throw new InvalidOperationException("No result");
             // A missing VLAN is handled like a missing port: vlanPort becomes null, which fails an
             // add and satisfies a removal.
-            var vlan = result.Vlans!.FirstOrDefault(v => v.VlanNumber == vlanId);
-            var vlanPort = vlan?.Ports!.FirstOrDefault(x => x.PortId == port);
+            var vlan = result.Vlans.FirstOrDefault(v => v.VlanNumber == vlanId);
+            var vlanPort = vlan?.Ports.FirstOrDefault(x => x.PortId == port);
 
             // These two checks cover both mismatches between the requested change and the
             // read-back. The null check below only narrows the type for the event.
@@ -260,8 +259,7 @@ namespace RuckusAviatorWrapper
         /// <returns>An InlinePowerResponse object containing the current PoE information from the device.</returns>
         public async Task<InlinePowerResponse?> GetPoeInfo()
         {
-            var result = await _sshContext.ExecuteCommand(new ShowInlinePowerCommand());
-            return result;
+            return await _sshContext.ExecuteCommand(new ShowInlinePowerCommand());
         }
 
         /// <summary>
@@ -270,8 +268,7 @@ namespace RuckusAviatorWrapper
         /// <returns>A List of PortLinkState objects containing the current port link states from the device.</returns>
         public async Task<List<PortLinkState>?> GetPortLinkStates()
         {
-            var result = await _sshContext.ExecuteCommand(new ShowInterfacesCommand());
-            return result;
+            return await _sshContext.ExecuteCommand(new ShowInterfacesCommand());
         }
 
         /// <summary>
@@ -280,8 +277,7 @@ namespace RuckusAviatorWrapper
         /// <returns> VLAN Information for the device.</returns>
         public async Task<ShowVlanResult?> GetVlanInfo()
         {
-            var result = await _sshContext.ExecuteCommand(new ShowVlanCommand());
-            return result;
+            return await _sshContext.ExecuteCommand(new ShowVlanCommand());
         }
 
         /// <summary>

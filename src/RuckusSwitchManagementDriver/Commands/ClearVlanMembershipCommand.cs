@@ -41,7 +41,7 @@ public class ClearVlanMembershipCommand : ICommand
         context.WriteLine("exit"); 
         context.WriteLine("exit");  
         Log.Information("Vlan membership removed for port {PortId}", _portId);
-        var expectedResponse = await context.ReadUntilSequence(">", TimeSpan.FromSeconds(5));
+        await context.ReadUntilSequence(">", TimeSpan.FromSeconds(5));
         Log.Information("Command completed");
     }
 }

@@ -35,7 +35,7 @@ public class ConfigurePortCommand : ICommand
         await context.ReadUntilSequence("Switch(config)#", TimeSpan.FromSeconds(5));
         
         // configure interface
-        context.WriteLine("interface ethernet " + _portId.ToString());
+        context.WriteLine("interface ethernet " + _portId);
         // The interface prompt ends with the port text plus ")#", e.g. port 1/1/5 gives "1/1/5)#".
         await context.ReadUntilSequence(_portId + ")#", TimeSpan.FromSeconds(5));
         

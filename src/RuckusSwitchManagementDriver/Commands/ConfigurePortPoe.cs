@@ -36,7 +36,7 @@ public class ConfigurePortPoe : ICommand
         await context.ReadUntilSequence("Switch(config)#", TimeSpan.FromSeconds(5));
         
         // configure interface
-        context.WriteLine("interface ethernet " + _portId.ToString());
+        context.WriteLine("interface ethernet " + _portId);
         // Interface mode is confirmed by the prompt ending in the port text and ")#".
         await context.ReadUntilSequence(_portId + ")#", TimeSpan.FromSeconds(5));
         

@@ -39,7 +39,7 @@ public class ConfigureVlanEthernetPortCommand : ICommand
         
         // configure port
         string tagUntagged = _tagged ? "tagged" : "untagged";
-        string portConfig = $"{tagUntagged} ethernet {_port.ToString()}";
+        string portConfig = $"{tagUntagged} ethernet {_port}";
         // For port 1/1/5, VLAN untagged, remove gives "no untagged ethernet 1/1/5".
         context.WriteLine(_remove ? "no " + portConfig : portConfig);
         context.ReadUntilLineEndsWith(")#", TimeSpan.FromSeconds(5));

@@ -85,8 +85,7 @@ public class CommandContext
                 var totalBytesRead = await _stream.ReadAsync(buffer.AsMemory(0, 1));
                 if (totalBytesRead != 0)
                 {
-                    var t = Encoding.UTF8.GetString(buffer);
-                    lines.Append(t);
+                    lines.Append(Encoding.UTF8.GetString(buffer));
                     if (lines.ToString().EndsWith(expected)) return lines.ToString();
                 }
             }

@@ -59,8 +59,7 @@ namespace RuckusSwitchManagementDriver.Wrapper
         public async Task<T> ExecuteCommand<T>(ICommand<T> command)
         {
             ThrowIfNotConnected();
-            var result = await _sshContext!.ExecuteCommand(command);
-            return result;
+            return await _sshContext!.ExecuteCommand(command);
         }
 
         public async Task ExecuteCommand(ICommand command)
@@ -255,8 +254,7 @@ namespace RuckusSwitchManagementDriver.Wrapper
         /// <returns>PoE all port information.</returns>
         public async Task<InlinePowerResponse> GetPoeInfo()
         {
-            var result = await _sshContext!.ExecuteCommand(new ShowInlinePowerCommand());
-            return result;
+            return await _sshContext!.ExecuteCommand(new ShowInlinePowerCommand());
         }
 
         /// <summary>
@@ -265,8 +263,7 @@ namespace RuckusSwitchManagementDriver.Wrapper
         /// <returns>Port link states.</returns>
         public async Task<List<PortLinkState>> GetPortLinkStates()
         {
-            var result = await _sshContext!.ExecuteCommand(new ShowInterfacesCommand());
-            return result;
+            return await _sshContext!.ExecuteCommand(new ShowInterfacesCommand());
         }
 
         /// <summary>
@@ -274,8 +271,7 @@ namespace RuckusSwitchManagementDriver.Wrapper
         /// </summary>
         public async Task<ShowVlanResult> GetVlanInfo()
         {
-            var result = await _sshContext!.ExecuteCommand(new ShowVlanCommand());
-            return result;
+            return await _sshContext!.ExecuteCommand(new ShowVlanCommand());
         }
 
         /// <summary>
